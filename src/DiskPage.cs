@@ -19,8 +19,9 @@ namespace OblaZa {
         private readonly ProgressBar progress = new ProgressBar { Dock = DockStyle.Bottom, Height = 6 };
         private readonly Label stage = new Label { Dock = DockStyle.Fill, Text = "等待操作", ForeColor = Theme.Muted, TextAlign = ContentAlignment.MiddleLeft };
         public DiskPage() : base("磁盘优化，在这里完成。", "分析、优化、查看进度，无需切换到系统管理窗口。", "选择磁盘后可直接分析或优化。底层使用 Windows 磁盘优化引擎，按介质选择 SSD 的 TRIM、机械硬盘的整理等适合的操作。\r\n分析与优化需要系统授权；只在你点击后申请。运行中显示引擎原始输出，完成前关闭轻清会等待本次任务结束。") {
-            // Name is "C:\"; cutting it to "C:" matches the lookup below and the volume passed on.
-            foreach (DriveInfo drive in DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed && d.IsReady)) drives.Items.Add(drive.Name.Substring(0, 2));
+            // Name is "C:\"; trimming the backslash gives "C:", which matches the lookup below and
+            // the volume passed on.
+            foreach (DriveInfo drive in DriveInfo.GetDrives().Where(d => d.DriveType == DriveType.Fixed && d.IsReady)) drives.Items.Add(drive.Name.TrimEnd('\\'));
             // Prefers C:, else the first drive. With no drives nothing is selected, and both
             // actions return early.
             if (drives.Items.Count > 0) { int c = drives.Items.IndexOf("C:"); drives.SelectedIndex = c >= 0 ? c : 0; }

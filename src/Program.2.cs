@@ -9,11 +9,9 @@ using System.Windows.Forms;
 
 namespace OblaZa
 {
- internal static class Program
+ internal static partial class Program
  {
   private static bool created;
-  [DllImport("user32.dll")]
-  private static extern bool DestroyIcon(IntPtr icon);
   [STAThread]
   private static int Main(string[] args)
   {
@@ -42,6 +40,9 @@ namespace OblaZa
    }
    Application.EnableVisualStyles();
    Application.SetCompatibleTextRenderingDefault(false);
+   // Exceptions on the UI thread go to ThreadException and are shown as a warning instead
+   // of ending the process.
+   Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
    Application.ThreadException += delegate(object sender, ThreadExceptionEventArgs e)
    {
     MessageBox.Show("操作未能完成：" + e.Exception.Message, "轻清", MessageBoxButtons.OK, MessageBoxIcon.Warning);
@@ -54,24 +55,6 @@ namespace OblaZa
     Application.Run(new MainForm());
    }
    return 0;
-  }
-
-  public static Icon MakeIcon()
-  {
-   using (var bmp = new Bitmap(64, 64))
-   using (var g = Graphics.FromImage(bmp))
-   {
-    g.Clear(Color.Transparent);
-    g.SmoothingMode = SmoothingMode.AntiAlias;
-    using (var fill = new SolidBrush(Theme.Green)) g.FillEllipse(fill, 2, 2, 60, 60);
-    using (var pen = new Pen(Color.White, 6)) { pen.StartCap = pen.EndCap = LineCap.Round; g.DrawArc(pen, 17, 17, 30, 30, 45, 270); }
-    using (var spark = new SolidBrush(Color.FromArgb(168, 222, 255))) g.FillEllipse(spark, 42, 41, 11, 11);
-    // GetHicon creates an unmanaged handle. The clone no longer needs it, so the finally block can
-    // destroy it.
-    IntPtr handle = bmp.GetHicon();
-    try { using (Icon tmp = Icon.FromHandle(handle)) return (Icon)tmp.Clone(); }
-    finally { DestroyIcon(handle); }
-   }
   }
  }
 }

@@ -18,20 +18,8 @@ using System.Web.Script.Serialization;
 
 namespace OblaZa
 {
-    static class Program
+    static partial class Program
     {
-        [STAThread]
-        static void Main()
-        {
-            Application.EnableVisualStyles();
-            Application.SetCompatibleTextRenderingDefault(false);
-            // Exceptions on the UI thread go to ThreadException and are shown as a warning instead
-            // of ending the process.
-            Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
-            Application.ThreadException += (s, e) => MessageBox.Show(e.Exception.Message, "轻清", MessageBoxButtons.OK, MessageBoxIcon.Warning);
-            Application.Run(new MainForm());
-        }
-
         public static Icon MakeIcon()
         {
             using (Bitmap bmp = new Bitmap(64, 64))

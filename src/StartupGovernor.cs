@@ -244,4 +244,27 @@ namespace OblaZa
         public string BackupPath;
         public List<string> Notes = new List<string>();
     }
+
+    public static class PathPolicy
+    {
+        /// <summary>
+        /// True only for a rooted folder that exists, as does each folder above it, with none of
+        /// them a link or junction. Any doubt or read error gives false.
+        /// </summary>
+        public static bool SafeAncestors(string directory)
+        {
+            try
+            {
+                if (string.IsNullOrEmpty(directory) || !Path.IsPathRooted(directory)) return false;
+                for (var folder = new DirectoryInfo(directory); folder != null; folder = folder.Parent)
+                    if (!folder.Exists || (folder.Attributes & FileAttributes.ReparsePoint) != 0) return false;
+                return true;
+            }
+            catch (Exception error)
+            {
+                if (!(error is IOException) && !(error is UnauthorizedAccessException) && !(error is SecurityException) && !(error is ArgumentException) && !(error is NotSupportedException)) throw;
+                return false;
+            }
+        }
+    }
 }

@@ -84,7 +84,7 @@ namespace OblaZa {
             directories.Rows.Clear(); files.Rows.Clear(); result = null; current = null; progress.Visible = true;
             Status.Text = "正在遍历磁盘；文件数量未知，扫描过程中可停止。";
             // Created on the UI thread so reports arrive there; the page may be closed mid-scan.
-            var reporter = new Progress<string>(text => { if (!IsDisposed) Status.Text = text; });
+            IProgress<string> reporter = new Progress<string>(text => { if (!IsDisposed) Status.Text = text; });
             try {
                 // Walking runs on the thread pool; the status below reads Complete to tell a
                 // stopped scan from a finished one.
@@ -122,5 +122,59 @@ namespace OblaZa {
             string path = SelectedPath(); locate.Enabled = !Working && path != null;
             if (path != null) detail.Text = "路径：" + path + "\r\n" + (tabs.SelectedIndex == 0 ? "双击目录可逐层查看。" : "大文件可能是正常的工作文件、系统文件或软件数据，请先核对用途。") + "\r\n点击“打开位置”在资源管理器中查看。";
         }
+    }
+
+    public sealed class SpaceDirectory {
+        public string Path; public SpaceDirectory Parent;
+        public List<SpaceDirectory> Children = new List<SpaceDirectory>();
+        public long DirectFiles, DirectBytes, Files, Bytes; public int Errors;
+    }
+    public sealed class LargeFile { public string Path; public long Bytes; public DateTime Modified; }
+    public sealed class SpaceAnalysisResult {
+        public List<SpaceDirectory> Roots = new List<SpaceDirectory>();
+        public List<LargeFile> Largest = new List<LargeFile>();
+        public long Files, Bytes; public int Errors, Links; public bool Complete;
+    }
+    public static class SpaceAnalyzer {
+        // Links, junctions, offline files and cloud placeholders (recall on open, recall on data
+        // access) are skipped: reading them would count another place or download the file.
+        private const FileAttributes Skipped = FileAttributes.ReparsePoint | FileAttributes.Offline | (FileAttributes)0x40000 | (FileAttributes)0x400000;
+        private const int Keep = 200;
+        public static SpaceAnalysisResult Scan(string[] roots, CancellationToken token, Action<long, string> progress) {
+            var result = new SpaceAnalysisResult(); long floor = -1;
+            foreach (var root in roots) {
+                if (token.IsCancellationRequested) break;
+                var node = new SpaceDirectory { Path = root }; result.Roots.Add(node); Walk(node, result, ref floor, token, progress);
+            }
+            Trim(result.Largest); result.Complete = !token.IsCancellationRequested;
+            return result;
+        }
+        /// <summary>
+        /// Depth first; each child's totals are added once its walk returns, so a stopped scan
+        /// still rolls up everything it read.
+        /// </summary>
+        private static void Walk(SpaceDirectory node, SpaceAnalysisResult result, ref long floor, CancellationToken token, Action<long, string> progress) {
+            FileSystemInfo[] entries;
+            try { entries = new DirectoryInfo(node.Path).GetFileSystemInfos(); }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is System.Security.SecurityException) { node.Errors++; result.Errors++; return; }
+            foreach (var entry in entries) {
+                if (token.IsCancellationRequested) return;
+                try {
+                    if ((entry.Attributes & Skipped) != 0) { result.Links++; continue; }
+                    if (entry is DirectoryInfo) {
+                        var child = new SpaceDirectory { Path = entry.FullName, Parent = node }; node.Children.Add(child);
+                        Walk(child, result, ref floor, token, progress);
+                        node.Files += child.Files; node.Bytes += child.Bytes; node.Errors += child.Errors; continue;
+                    }
+                    long length = ((FileInfo)entry).Length;
+                    // Candidates are trimmed back to the 200 largest whenever they pile up; from
+                    // then on only a file larger than the smallest kept one can enter.
+                    if (length > floor) { result.Largest.Add(new LargeFile { Path = entry.FullName, Bytes = length, Modified = entry.LastWriteTime }); if (result.Largest.Count >= Keep * 10) { Trim(result.Largest); floor = result.Largest[Keep - 1].Bytes; } }
+                    node.DirectFiles++; node.DirectBytes += length; node.Files++; node.Bytes += length; result.Files++; result.Bytes += length;
+                    if (progress != null && result.Files % 1000 == 0) progress(result.Files, node.Path);
+                } catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException) { node.Errors++; result.Errors++; }
+            }
+        }
+        private static void Trim(List<LargeFile> largest) { largest.Sort((a, b) => b.Bytes.CompareTo(a.Bytes)); if (largest.Count > Keep) largest.RemoveRange(Keep, largest.Count - Keep); }
     }
 }
