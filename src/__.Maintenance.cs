@@ -45,7 +45,7 @@ namespace OblaZa {
             var dirPage = new TabPage("目录占用"); dirPage.Controls.Add(directories);
             var filePage = new TabPage("大文件 · Top 200"); filePage.Controls.Add(files);
             tabs.TabPages.Add(dirPage); tabs.TabPages.Add(filePage);
-            Body.Controls.Add(tabs, 0, 2); Body.Controls.Add(detail, 0, 3); Body.Controls.Add(progress, 0, 4); progress.BringToFront();
+            Body.Controls.Add(tabs, 0, 2); Body.Controls.Add(detail, 0, 3); Status.Controls.Add(progress); progress.BringToFront();
             Status.Padding = new Padding(0, 0, 0, 6);
             Status.Text = "选择磁盘后开始扫描；只读取文件信息，不会删除。";
             detail.Text = "全盘扫描包含可读取的系统目录、软件目录与个人文件。\r\n权限不足、目录链接和离线占位文件会跳过；不强行获取权限。大小按文件逻辑字节统计，硬链接可能重复计算，不等于实际可释放空间。";
