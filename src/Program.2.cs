@@ -1,7 +1,4 @@
 using System;
-using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Collections.Generic;
 using System.Web.Script.Serialization;
