@@ -37,7 +37,7 @@ namespace OblaZa {
             log.AccessibleName = "磁盘维护实时输出"; log.Text = "分析和优化的实际输出将在这里展示。"; topPanel.Controls.Add(log, 0, 2); topPanel.SetColumnSpan(log, 3);
             Body.Controls.Add(topPanel, 0, 2); Body.Controls.Add(detail, 0, 3);
             detail.Text = "“分析磁盘”读取碎片统计；“优化所选磁盘”会改变磁盘布局或执行 TRIM。\r\n先结束大型复制、安装和构建任务。磁盘优化不等于释放文件空间，也不能保证解决所有卡顿。\r\n没有后台自动优化；不会强制对 SSD 执行传统碎片整理。";
-            Status.Text = "准备就绪。可先读取信息，再分析磁盘。"; refresh.Click += async (s, e) => await ReadDisk(); drives.SelectedIndexChanged += (s, e) => { capacity.Value = free.Value = "—"; capacity.Note = "点击读取信息"; capacity.Invalidate(); free.Invalidate(); log.Clear(); stage.Text = "等待操作"; progress.Value = 0; }; analyze.Click += async (s, e) => await Run(false); optimize.Click += async (s, e) => await Run(true);
+            Status.Text = "准备就绪。可先读取信息，再分析磁盘。"; refresh.Click += async (s, e) => await ReadDisk(); drives.SelectedIndexChanged += (s, e) => { capacity.Value = free.Value = "—"; free.UsedRatio = -1; capacity.Note = "点击读取信息"; capacity.Invalidate(); free.Invalidate(); log.Clear(); stage.Text = "等待操作"; progress.Value = 0; }; analyze.Click += async (s, e) => await Run(false); optimize.Click += async (s, e) => await Run(true);
         }
         /// <summary>
         /// With no drives the controls stay disabled even when enabling.
